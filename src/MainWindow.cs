@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
+using DeadCenter.Core;
 
 namespace DeadCenter
 {
@@ -16,6 +20,12 @@ namespace DeadCenter
         readonly Dictionary<string, FrameworkElement> _pages;
         readonly ContentControl _page = new ContentControl();
         bool _forceClose;
+        // Each puts one control's value from the settings; _loading keeps their change events quiet meanwhile.
+        readonly List<Action> _loads = new List<Action>();
+        bool _loading;
+
+        static AppSettings S => App.Ctl.Settings;
+        static Crosshair C => App.Ctl.Settings.Current;
 
         public event Action HiddenToTray;
 
@@ -31,23 +41,22 @@ namespace DeadCenter
 
             _pages = new Dictionary<string, FrameworkElement>
             {
-                ["design"] = new StackPanel(),
+                ["design"] = DesignPage(),
                 ["settings"] = new StackPanel(),
                 ["key"] = new StackPanel(),
             };
             var nav = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 12, 12, 0) };
             foreach (var (page, label) in new[] { ("design", "Crosshairs"), ("settings", "Settings"), ("key", "License key") })
-            {
-                var b = new Button { Content = label, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
-                b.Click += (_, __) => SelectPage(page);
-                nav.Children.Add(b);
-            }
+                nav.Children.Add(Button(label, () => SelectPage(page)));
             var root = new DockPanel();
             DockPanel.SetDock(nav, Dock.Top);
             root.Children.Add(nav);
             root.Children.Add(new ScrollViewer { Content = _page, Padding = new Thickness(12), VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
             Content = root;
             SelectPage("design");
+            Load();
+            App.Ctl.Changed += Load;
+            Closed += (_, __) => App.Ctl.Changed -= Load;
 
             SourceInitialized += (_, __) =>
             {
@@ -81,6 +90,159 @@ namespace DeadCenter
         {
             _forceClose = true;
             Close();
+        }
+
+        void Load()
+        {
+            _loading = true;
+            try { foreach (var load in _loads) load(); }
+            finally { _loading = false; }
+        }
+
+        /// <summary>Applies a change made in a control: normalise, overlay, save, Changed.</summary>
+        void Edit(Action change)
+        {
+            if (_loading) return;
+            change();
+            App.Ctl.Push();
+        }
+
+        FrameworkElement DesignPage()
+        {
+            var p = new StackPanel();
+            Header(p, "Your crosshairs");
+            var list = new ListBox { Height = 120 };
+            _loads.Add(() =>
+            {
+                var names = S.Mine.Select(c => c.Name).ToList();
+                if (!names.SequenceEqual(list.Items.Cast<string>())) list.ItemsSource = names;
+                list.SelectedIndex = S.Active;
+            });
+            list.SelectionChanged += (_, __) => { if (list.SelectedIndex >= 0) Edit(() => S.Active = list.SelectedIndex); };
+            p.Children.Add(list);
+
+            var presets = new ComboBox { ItemsSource = Presets.All.Select(c => c.Name).ToList(), SelectedIndex = 0, Width = 160 };
+            Row(p, presets,
+                Button("Add", () => Edit(() => { S.Mine.Add(Presets.All[presets.SelectedIndex].Clone()); S.Active = S.Mine.Count - 1; })),
+                Button("Delete selected", () => Edit(() => { S.Mine.RemoveAt(S.Active); S.Active = Math.Max(0, S.Active - 1); })));
+
+            Header(p, "Preview");
+            var preview = new Image { Stretch = Stretch.None, SnapsToDevicePixels = true, Margin = new Thickness(0, 8, 0, 8) };
+            RenderOptions.SetBitmapScalingMode(preview, BitmapScalingMode.NearestNeighbor);
+            // Drawn at the screen's own density, as the overlay draws it.
+            _loads.Add(() => preview.Source = CrosshairArt.Render(C, VisualTreeHelper.GetDpi(this).PixelsPerInchX).Image);
+            p.Children.Add(new Border { Child = preview, Background = Brushes.DimGray, Height = 140, HorizontalAlignment = HorizontalAlignment.Left, Width = 140 });
+
+            Header(p, "Design");
+            Text(p, "Name", () => C.Name, v => C.Name = v);
+            Check(p, "Lines", () => C.Lines, v => C.Lines = v);
+            Check(p, "T shape (no top line)", () => C.TStyle, v => C.TStyle = v);
+            Check(p, "Dot", () => C.Dot, v => C.Dot = v);
+            Check(p, "Circle", () => C.Circle, v => C.Circle = v);
+            Slider(p, "Length", 1, 40, () => C.Length, v => C.Length = v);
+            Slider(p, "Thickness", 1, 10, () => C.Thickness, v => C.Thickness = v);
+            Slider(p, "Gap", -5, 30, () => C.Gap, v => C.Gap = v);
+            Slider(p, "Dot size", 1, 12, () => C.DotSize, v => C.DotSize = v);
+            Slider(p, "Circle radius", 3, 60, () => C.CircleRadius, v => C.CircleRadius = v);
+            Slider(p, "Circle thickness", 1, 6, () => C.CircleThickness, v => C.CircleThickness = v);
+            Text(p, "Colour (#RRGGBB)", () => C.Color, v => C.Color = v);
+            Slider(p, "Opacity %", 10, 100, () => C.Opacity, v => C.Opacity = v);
+            Check(p, "Outline", () => C.Outline, v => C.Outline = v);
+            Slider(p, "Outline thickness", 1, 3, () => C.OutlineThickness, v => C.OutlineThickness = v);
+            Text(p, "Outline colour", () => C.OutlineColor, v => C.OutlineColor = v);
+            Slider(p, "Rotation", 0, 180, () => C.Rotation, v => C.Rotation = v);
+
+            Header(p, "Image crosshair");
+            var image = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            _loads.Add(() => image.Text = C.Image ?? "none");
+            Row(p, Button("Pick a PNG…", PickImage), Button("Clear", () => Edit(() => C.Image = null)), image);
+            Slider(p, "Image scale %", 25, 200, () => C.ImageScale, v => C.ImageScale = v);
+
+            Header(p, "Share code");
+            var code = new TextBox { IsReadOnly = true, Width = 300 };
+            _loads.Add(() => code.Text = ShareCode.Encode(C));
+            Row(p, code, Button("Copy", () => Clipboard.SetText(code.Text)));
+            var paste = new TextBox { Width = 300 };
+            var pasted = new TextBlock();
+            Row(p, paste, Button("Add from code", () =>
+            {
+                if (!ShareCode.TryDecode(paste.Text, out var shared)) { pasted.Text = "That isn't a crosshair code."; return; }
+                pasted.Text = "";
+                paste.Text = "";
+                Edit(() => { S.Mine.Add(shared); S.Active = S.Mine.Count - 1; });
+            }));
+            p.Children.Add(pasted);
+            return p;
+        }
+
+        /// <summary>Copies the chosen PNG into the images folder; the design keeps only its file name.</summary>
+        void PickImage()
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog { Filter = "PNG images|*.png" };
+            if (dlg.ShowDialog(this) != true) return;
+            string name = Path.GetFileName(dlg.FileName), dest = Path.Combine(Paths.Images, name);
+            try
+            {
+                Directory.CreateDirectory(Paths.Images);
+                if (!string.Equals(Path.GetFullPath(dlg.FileName), dest, StringComparison.OrdinalIgnoreCase)) File.Copy(dlg.FileName, dest, true);
+            }
+            catch (Exception ex) { Log.Error("Copy image", ex); MessageBox.Show(this, "Couldn't copy that picture: " + ex.Message, "DeadCenter"); return; }
+            Edit(() => C.Image = name);
+        }
+
+        static void Header(Panel p, string text) =>
+            p.Children.Add(new TextBlock { Text = text, FontWeight = FontWeights.Bold, FontSize = 14, Margin = new Thickness(0, 14, 0, 6) });
+
+        static void Row(Panel p, params UIElement[] items)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 4) };
+            foreach (var i in items) row.Children.Add(i);
+            p.Children.Add(row);
+        }
+
+        static Button Button(string text, Action onClick)
+        {
+            var b = new Button { Content = text, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(6, 0, 0, 0) };
+            b.Click += (_, __) => onClick();
+            return b;
+        }
+
+        void Check(Panel p, string label, Func<bool> get, Action<bool> set)
+        {
+            var box = new CheckBox { Content = label, Margin = new Thickness(0, 3, 0, 3) };
+            _loads.Add(() => box.IsChecked = get());
+            box.Click += (_, __) => Edit(() => set(box.IsChecked == true));
+            p.Children.Add(box);
+        }
+
+        void Slider(Panel p, string label, int min, int max, Func<int> get, Action<int> set)
+        {
+            var slider = new Slider { Minimum = min, Maximum = max, TickFrequency = 1, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center };
+            var value = new TextBlock { Width = 40, TextAlignment = TextAlignment.Right };
+            _loads.Add(() => { slider.Value = get(); value.Text = get().ToString(); });
+            slider.ValueChanged += (_, __) => Edit(() => set((int)slider.Value));
+            p.Children.Add(Line(label, slider, value));
+        }
+
+        /// <summary>Text is taken when the box loses focus or on Enter, so half-typed values don't apply.</summary>
+        void Text(Panel p, string label, Func<string> get, Action<string> set)
+        {
+            var box = new TextBox();
+            _loads.Add(() => box.Text = get());
+            box.LostFocus += (_, __) => { if (box.Text != get()) Edit(() => set(box.Text)); };
+            box.KeyDown += (_, e) => { if (e.Key == Key.Enter && box.Text != get()) Edit(() => set(box.Text)); };
+            p.Children.Add(Line(label, box, null));
+        }
+
+        static DockPanel Line(string label, FrameworkElement control, FrameworkElement after)
+        {
+            var line = new DockPanel { Margin = new Thickness(0, 3, 0, 3) };
+            var name = new TextBlock { Text = label, Width = 140, VerticalAlignment = VerticalAlignment.Center };
+            DockPanel.SetDock(name, Dock.Left);
+            line.Children.Add(name);
+            if (after != null) { DockPanel.SetDock(after, Dock.Right); line.Children.Add(after); }
+            line.Children.Add(control);
+            return line;
         }
     }
 }
