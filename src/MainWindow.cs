@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -42,7 +43,7 @@ namespace DeadCenter
             _pages = new Dictionary<string, FrameworkElement>
             {
                 ["design"] = DesignPage(),
-                ["settings"] = new StackPanel(),
+                ["settings"] = SettingsPage(),
                 ["key"] = new StackPanel(),
             };
             var nav = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 12, 12, 0) };
@@ -99,27 +100,20 @@ namespace DeadCenter
             finally { _loading = false; }
         }
 
-        /// <summary>Applies a change made in a control: normalise, overlay, save, Changed.</summary>
-        void Edit(Action change)
+        /// <summary>Applies a change made in a control: normalise, overlay, save, Changed; then `after`.</summary>
+        void Edit(Action change, Action after = null)
         {
             if (_loading) return;
             change();
             App.Ctl.Push();
+            after?.Invoke();
         }
 
         FrameworkElement DesignPage()
         {
             var p = new StackPanel();
             Header(p, "Your crosshairs");
-            var list = new ListBox { Height = 120 };
-            _loads.Add(() =>
-            {
-                var names = S.Mine.Select(c => c.Name).ToList();
-                if (!names.SequenceEqual(list.Items.Cast<string>())) list.ItemsSource = names;
-                list.SelectedIndex = S.Active;
-            });
-            list.SelectionChanged += (_, __) => { if (list.SelectedIndex >= 0) Edit(() => S.Active = list.SelectedIndex); };
-            p.Children.Add(list);
+            p.Children.Add(Choice(new ListBox { Height = 120 }, () => S.Mine.Select(c => c.Name), () => S.Active, i => S.Active = i));
 
             var presets = new ComboBox { ItemsSource = Presets.All.Select(c => c.Name).ToList(), SelectedIndex = 0, Width = 160 };
             Row(p, presets,
@@ -175,6 +169,75 @@ namespace DeadCenter
             return p;
         }
 
+        FrameworkElement SettingsPage()
+        {
+            var p = new StackPanel();
+            Header(p, "Hotkeys");
+            HotkeyRow(p, "Show / hide", () => S.ToggleKey, v => S.ToggleKey = v, () => S.ToggleMods, v => S.ToggleMods = v);
+            HotkeyRow(p, "Next crosshair", () => S.NextKey, v => S.NextKey = v, () => S.NextMods, v => S.NextMods = v);
+            var problem = new TextBlock { Foreground = Brushes.Orange, TextWrapping = TextWrapping.Wrap };
+            _loads.Add(() => problem.Text = App.Ctl.HotkeyProblem ?? "");
+            p.Children.Add(problem);
+
+            Header(p, "Position");
+            // 0 is the primary monitor; the others go by their 1-based number, as Displays.Find reads it.
+            var monitors = new List<string> { "Primary monitor" };
+            foreach (var m in Displays.All()) monitors.Add($"Monitor {monitors.Count} ({m.Bounds.Width}×{m.Bounds.Height}{(m.Primary ? ", primary" : "")})");
+            p.Children.Add(Line("Monitor", Choice(new ComboBox(), () => monitors, () => S.Monitor, i => S.Monitor = i), null));
+            Slider(p, "Offset X", -200, 200, () => S.OffsetX, v => S.OffsetX = v);
+            Slider(p, "Offset Y", -200, 200, () => S.OffsetY, v => S.OffsetY = v);
+
+            Header(p, "While aiming");
+            var actions = new[] { "hide", "none", "dot", "show" };
+            var said = new[] { "hides", "stays as it is", "shrinks to its dot", "switches to another crosshair" };
+            p.Children.Add(Line("The crosshair", Choice(new ComboBox(), () => said, () => Array.IndexOf(actions, S.AimAction), i =>
+            {
+                // Normalize turns a "show" without one of the user's crosshairs into "hide", so one is picked first.
+                if (actions[i] == "show" && !S.Mine.Any(c => c.Id == S.AimCrosshair)) S.AimCrosshair = (S.Mine.FirstOrDefault(c => c != S.Current) ?? S.Current).Id;
+                S.AimAction = actions[i];
+            }), null));
+            var buttons = new[] { "right", "middle", "back", "forward" };
+            var words = buttons.Select(b => new AppSettings { AimButton = b }.AimButtonName).ToList();
+            p.Children.Add(Line("Aim button", Choice(new ComboBox(), () => words, () => Array.IndexOf(buttons, S.AimButton), i => S.AimButton = buttons[i]), null));
+            Check(p, "Click on, click off (instead of holding)", () => S.AimToggle, v => S.AimToggle = v);
+            var aimed = Choice(new ComboBox(), () => S.Mine.Select(c => c.Name), () => S.Mine.FindIndex(c => c.Id == S.AimCrosshair), i => S.AimCrosshair = S.Mine[i].Id);
+            _loads.Add(() => aimed.IsEnabled = S.AimAction == "show");
+            p.Children.Add(Line("Switch to", aimed, null));
+
+            Header(p, "Start-up");
+            Check(p, "Start with Windows", () => S.StartWithWindows, v => { S.StartWithWindows = v; Autostart.Set(v); });
+            Check(p, "Start minimised to the tray", () => S.StartMinimized, v => S.StartMinimized = v);
+            return p;
+        }
+
+        /// <summary>A key name as Hotkeys reads it, and its modifiers; a change registers both keys again.</summary>
+        void HotkeyRow(Panel p, string label, Func<string> key, Action<string> setKey, Func<string> mods, Action<string> setMods)
+        {
+            Text(p, label, key, v => setKey(v.Trim().ToUpperInvariant()), App.Ctl.ApplyHotkeys);
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(140, 0, 0, 4) };
+            var boxes = new[] { "CTRL", "ALT", "SHIFT", "WIN" }.Select(m => new CheckBox { Content = m.Substring(0, 1) + m.Substring(1).ToLowerInvariant(), Tag = m, Margin = new Thickness(0, 0, 12, 0) }).ToList();
+            foreach (var box in boxes)
+            {
+                _loads.Add(() => box.IsChecked = mods().Split(' ').Contains((string)box.Tag));
+                box.Click += (_, __) => Edit(() => setMods(string.Join(" ", boxes.Where(b => b.IsChecked == true).Select(b => (string)b.Tag))), App.Ctl.ApplyHotkeys);
+                row.Children.Add(box);
+            }
+            p.Children.Add(row);
+        }
+
+        /// <summary>A list or drop-down of names; its items are replaced only when the names change.</summary>
+        T Choice<T>(T box, Func<IEnumerable<string>> items, Func<int> get, Action<int> set) where T : Selector
+        {
+            _loads.Add(() =>
+            {
+                var names = items().ToList();
+                if (!names.SequenceEqual(box.Items.Cast<string>())) box.ItemsSource = names;
+                box.SelectedIndex = get();
+            });
+            box.SelectionChanged += (_, __) => { if (box.SelectedIndex >= 0) Edit(() => set(box.SelectedIndex)); };
+            return box;
+        }
+
         /// <summary>Copies the chosen PNG into the images folder; the design keeps only its file name.</summary>
         void PickImage()
         {
@@ -225,12 +288,12 @@ namespace DeadCenter
         }
 
         /// <summary>Text is taken when the box loses focus or on Enter, so half-typed values don't apply.</summary>
-        void Text(Panel p, string label, Func<string> get, Action<string> set)
+        void Text(Panel p, string label, Func<string> get, Action<string> set, Action after = null)
         {
             var box = new TextBox();
             _loads.Add(() => box.Text = get());
-            box.LostFocus += (_, __) => { if (box.Text != get()) Edit(() => set(box.Text)); };
-            box.KeyDown += (_, e) => { if (e.Key == Key.Enter && box.Text != get()) Edit(() => set(box.Text)); };
+            box.LostFocus += (_, __) => { if (box.Text != get()) Edit(() => set(box.Text), after); };
+            box.KeyDown += (_, e) => { if (e.Key == Key.Enter && box.Text != get()) Edit(() => set(box.Text), after); };
             p.Children.Add(Line(label, box, null));
         }
 
