@@ -96,6 +96,7 @@ namespace DeadCenter
                 Ctl.Settings.TrayHintShown = true; Ctl.Save();
                 _tray.ShowHint(Hotkeys.Describe(Ctl.Settings.ToggleKey, Ctl.Settings.ToggleMods) + " shows or hides it");
             };
+            Ctl.NeedsKey += () => { _main.SelectPage("key"); _main.ShowFromTray(); };
 
             // The window stays hidden only when both the `--autostart` argument and StartMinimized
             // are present.
@@ -481,6 +482,8 @@ namespace DeadCenter
                 if (!License.IsValid && Showing) SetShowing(false);
                 Changed?.Invoke();
             };
+            // Once per start, so a key the server revoked ends access; a network failure keeps the token.
+            if (License.Current != null) _ = License.RefreshAsync();
 
             // Autostart is only written when the saved choice and the current state disagree.
             if (Settings.StartWithWindows != Autostart.IsSet) Autostart.Set(Settings.StartWithWindows);

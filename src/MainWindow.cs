@@ -5,10 +5,12 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using DeadCenter.Core;
+using DeadCenter.Licensing;
 
 namespace DeadCenter
 {
@@ -44,7 +46,7 @@ namespace DeadCenter
             {
                 ["design"] = DesignPage(),
                 ["settings"] = SettingsPage(),
-                ["key"] = new StackPanel(),
+                ["key"] = KeyPage(),
             };
             var nav = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(12, 12, 12, 0) };
             foreach (var (page, label) in new[] { ("design", "Crosshairs"), ("settings", "Settings"), ("key", "License key") })
@@ -207,6 +209,41 @@ namespace DeadCenter
             Header(p, "Start-up");
             Check(p, "Start with Windows", () => S.StartWithWindows, v => { S.StartWithWindows = v; Autostart.Set(v); });
             Check(p, "Start minimised to the tray", () => S.StartMinimized, v => S.StartMinimized = v);
+            return p;
+        }
+
+        FrameworkElement KeyPage()
+        {
+            var p = new StackPanel();
+            var license = App.Ctl.License;
+            Header(p, "License");
+            var locked = new TextBlock { Foreground = Brushes.Orange, TextWrapping = TextWrapping.Wrap };
+            _loads.Add(() => locked.Text = license.LastLockMessage ?? "");
+            p.Children.Add(locked);
+            var licensed = new TextBlock();
+            _loads.Add(() => licensed.Text = license.IsValid ? license.Current.PlanText + " license, key " + license.Current.MaskedKey : "");
+            p.Children.Add(licensed);
+
+            // Without a valid license: the key box, and where to buy one.
+            var entry = new StackPanel();
+            _loads.Add(() => entry.Visibility = license.IsValid ? Visibility.Collapsed : Visibility.Visible);
+            entry.Children.Add(new TextBlock { Text = "Paste your license key to show the crosshair.", Margin = new Thickness(0, 0, 0, 6) });
+            var key = new TextBox { Width = 300 };
+            var result = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 8) };
+            Button activate = null;
+            activate = Button("Activate", async () =>
+            {
+                activate.IsEnabled = false;
+                result.Text = "Checking…";
+                try { result.Text = (await license.ActivateAsync(key.Text)).Message ?? ""; }
+                finally { activate.IsEnabled = true; }
+            });
+            Row(entry, key, activate);
+            entry.Children.Add(result);
+            var buy = new Hyperlink(new Run("Buy a license key")) { NavigateUri = new Uri(AppConfig.BuyUrl), Foreground = Brushes.LightSkyBlue };
+            buy.RequestNavigate += (_, e) => System.Diagnostics.Process.Start(e.Uri.AbsoluteUri);
+            entry.Children.Add(new TextBlock(buy));
+            p.Children.Add(entry);
             return p;
         }
 
