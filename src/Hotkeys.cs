@@ -8,8 +8,8 @@ using System.Windows.Interop;
 namespace DeadCenter
 {
     /// <summary>
-    /// The system-wide hotkeys. They are registered on a message-only window made on the UI
-    /// thread, so WM_HOTKEY, and the action it runs, arrive on that thread.
+    /// The system-wide hotkeys. They are registered on a hidden window made on the UI thread, so
+    /// WM_HOTKEY, and the action it runs, arrive on that thread.
     /// </summary>
     public sealed class Hotkeys : IDisposable
     {
@@ -25,7 +25,8 @@ namespace DeadCenter
         [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         static extern short VkKeyScan(char ch);
 
-        readonly HwndSource _window = new HwndSource(new HwndSourceParameters("DeadCenter hotkeys") { ParentWindow = new IntPtr(-3) });   // HWND_MESSAGE
+        // A hidden window (style 0) that only receives WM_HOTKEY.
+        readonly HwndSource _window = new HwndSource(0, 0, 0, 0, 0, "DeadCenter hotkeys", IntPtr.Zero);
         readonly Dictionary<int, Action> _actions = new Dictionary<int, Action>();
 
         public Hotkeys()

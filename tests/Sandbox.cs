@@ -14,7 +14,6 @@ namespace DeadCenter.Tests
             string dir = Path.Combine(Path.GetTempPath(), "app-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
-            Environment.SetEnvironmentVariable("APPDATA", dir);
         }
 
         public static void Use() { }
