@@ -16,7 +16,7 @@ namespace DeadCenter
         const int WM_HOTKEY = 0x0312;
         const int MOD_ALT = 1, MOD_CONTROL = 2, MOD_SHIFT = 4, MOD_WIN = 8, MOD_NOREPEAT = 0x4000;
 
-        [DllImport("user32.dll", SetLastError = true)]
+        [DllImport("user32.dll")]
         static extern bool RegisterHotKey(IntPtr hwnd, int id, int mods, int vk);
 
         [DllImport("user32.dll")]

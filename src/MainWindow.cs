@@ -319,7 +319,7 @@ namespace DeadCenter
         {
             var slider = new Slider { Minimum = min, Maximum = max, TickFrequency = 1, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center };
             var value = new TextBlock { Width = 40, TextAlignment = TextAlignment.Right };
-            _loads.Add(() => { slider.Value = get(); value.Text = get().ToString(); });
+            _loads.Add(() => { int v = get(); slider.Value = v; value.Text = v.ToString(); });
             slider.ValueChanged += (_, __) => Edit(() => set((int)slider.Value));
             p.Children.Add(Line(label, slider, value));
         }

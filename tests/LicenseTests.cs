@@ -73,8 +73,8 @@ namespace DeadCenter.Tests
             var client = new LicenseClient();
             string payload = "{\"k\":\"CT-ABCD-1234\",\"m\":\"" + client.MachineIdValue + "\",\"p\":\"lifetime\",\"e\":4102444800,\"i\":1700000000,\"pr\":[\"deadcenter\"]}";
             Directory.CreateDirectory(Paths.Folder);
-            File.WriteAllText(Path.Combine(Paths.Folder, "license.dat"),
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)).TrimEnd('=').Replace('+', '-').Replace('/', '_') + "." + Convert.ToBase64String(new byte[64]).TrimEnd('=').Replace('+', '-').Replace('/', '_'));
+            string Base64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+            File.WriteAllText(Path.Combine(Paths.Folder, "license.dat"), Base64Url(Encoding.UTF8.GetBytes(payload)) + "." + Base64Url(new byte[64]));
             client.LoadCached();
             Assert.False(client.IsValid);
             Assert.Null(client.Current);
