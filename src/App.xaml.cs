@@ -295,10 +295,11 @@ namespace DeadCenter
             var live = new AppSettings { Mine = new System.Collections.Generic.List<Crosshair> { Presets.All[0].Clone(), Presets.All[1].Clone() } };
             live.Normalize();
             // The clone carries the same id as the first design; the next Normalize is expected to
-            // give one of them a new id.
+            // give the copy a new id and leave the first's alone.
+            string firstId = live.Mine[0].Id;
             live.Mine.Add(live.Mine[0].Clone());   // a copy of the ACTIVE design
             live.Normalize();
-            sb.AppendLine($"aim: ids unique after a copy: {live.Mine.Select(c => c.Id).Distinct().Count() == 3}, first kept its id: {live.Mine[0].Id != live.Mine[2].Id}");
+            sb.AppendLine($"aim: ids unique after a copy: {live.Mine.Select(c => c.Id).Distinct().Count() == 3}, first kept its id: {live.Mine[0].Id == firstId}");
             // show a saved crosshair
             live.AimAction = "show"; live.AimCrosshair = live.Mine[1].Id; live.Normalize();
             sb.AppendLine($"aim: show crosshair 2 -> {live.AimAction} {live.AimDesign()?.Name}; old 1.1 flag kept in step: {!live.HideOnAim}");
