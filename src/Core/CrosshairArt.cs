@@ -50,32 +50,30 @@ namespace DeadCenter.Core
                 c.Image = null;
             }
             int o = c.Outline ? c.OutlineThickness : 0;
-            int dSize = c.Thickness;
             bool rotated = c.Lines && c.Rotation != 0;
             bool dotAdj = c.DotSize <= 3;                // small dots are drawn as a solid square
             int dDia = c.DotSize;
-            int cDia = c.CircleThickness;
             // The leading primitive is the lines, then the dot, then the ring. Its width parity
             // decides whether the centre sits on a pixel centre (odd) or a corner (even).
-            bool odd = (c.Lines ? dSize : c.Dot ? dDia : cDia) % 2 == 1;
+            bool odd = (c.Lines ? c.Thickness : c.Dot ? dDia : c.CircleThickness) % 2 == 1;
             // For example, thickness 2 lines with a 3px dot: the dot is drawn 2px so both stay
             // centred on the same grid.
             if (c.Lines && c.Dot && ((dDia % 2 == 1) != odd))   // match the dot's parity to the lines'
-                dDia = dotAdj ? (dDia < dSize ? dDia + 1 : dDia - 1) : dDia + 1;
+                dDia = dotAdj ? (dDia < c.Thickness ? dDia + 1 : dDia - 1) : dDia + 1;
 
             // A ring whose thickness parity differs from the canvas is shifted half a pixel
             // outward, so its edges land on pixel boundaries.
-            double ds = c.CircleRadius + ((c.CircleThickness % 2 == 1) != odd ? 0.5 : 0);
+            double ringRadius = c.CircleRadius + ((c.CircleThickness % 2 == 1) != odd ? 0.5 : 0);
             double th = c.CircleThickness / 2.0;
-            double half = dSize / 2.0;               // half the line width
-            double cs = c.Gap + (odd ? 0.5 : 0);     // arm inner edge
+            double half = c.Thickness / 2.0;               // half the line width
+            double armStart = c.Gap + (odd ? 0.5 : 0);
 
             double reach = 1.0;
             if (c.Lines) reach = Math.Max(reach, rotated
-                ? Math.Sqrt((cs + c.Length) * (cs + c.Length) + half * half)
-                : Math.Max(half, cs + c.Length));
+                ? Math.Sqrt((armStart + c.Length) * (armStart + c.Length) + half * half)
+                : Math.Max(half, armStart + c.Length));
             if (c.Dot) reach = Math.Max(reach, dDia / 2.0);
-            if (c.Circle) reach = Math.Max(reach, ds + th);   // outer edge of the ring
+            if (c.Circle) reach = Math.Max(reach, ringRadius + th);   // outer edge of the ring
             // For example, Length 6, Thickness 2, Gap 3 and Outline 1 give reach 9 and pad 12.
             // That makes N=24, centred on a corner at 12.
             int pad = (int)Math.Ceiling(reach) + o + 2;       // two pixels of transparent margin
@@ -94,26 +92,25 @@ namespace DeadCenter.Core
                     case 180: cos = -1; sin = 0; break;
                     default: cos = Math.Cos(c.Rotation * Math.PI / 180); sin = Math.Sin(c.Rotation * Math.PI / 180); break;
                 }
-                double a = cs, b = cs + c.Length;
-                bool tee = c.TStyle;
+                double a = armStart, b = armStart + c.Length;
                 // With Gap 0 or less, the arms start at or inside the centre, so the middle square
                 // is filled to close the cross.
                 bool fillMid = c.Gap <= 0;     // classic non-gapped crosses had a solid centre; gapped designs keep theirs hollow
-                GlyphLines(fill, N,
+                FillRotatedLines(fill, N,
                     (dx, dy) =>
                     {
                         double u = dx * cos + dy * sin, w = -dx * sin + dy * cos;
                         // u and w are coordinates along the rotated arm axes. The horizontal pair
                         // is tested first, then the vertical pair, and TStyle drops the w<0 arm.
                         if (Covers(w, half) && ((u >= a && u <= b) || (u >= -b && u <= -a))) return true;
-                        if (Covers(u, half) && ((w >= a && w <= b) || (!tee && w >= -b && w <= -a))) return true;
+                        if (Covers(u, half) && ((w >= a && w <= b) || (!c.TStyle && w >= -b && w <= -a))) return true;
                         return fillMid && Covers(u, half) && Covers(w, half);
                     },
                     Math.Sqrt(b * b + half * half), m);
             }
             else if (c.Lines)
             {
-                double a = cs, b = cs + c.Length;
+                double a = armStart, b = armStart + c.Length;
                 FillRect(fill, N, m, a, -half, b, half);                       // right
                 FillRect(fill, N, m, -b, -half, -a, half);                     // left
                 FillRect(fill, N, m, -half, a, half, b);                       // bottom
@@ -131,7 +128,7 @@ namespace DeadCenter.Core
             }
             if (c.Circle)
             {
-                double r0 = Math.Max(0, ds - th), r1 = ds + th;
+                double r0 = Math.Max(0, ringRadius - th), r1 = ringRadius + th;
                 FillSamples(fill, N, m, r1, (dx, dy) => { double d2 = dx * dx + dy * dy; return d2 >= r0 * r0 && d2 <= r1 * r1; });
             }
             var alpha = new float[N * N];
@@ -160,7 +157,7 @@ namespace DeadCenter.Core
             var fc = Crosshair.ParseHex(c.Color, 0x00FF6A);
             var oc = Crosshair.ParseHex(c.OutlineColor, 0x000000);
             float op = c.Opacity / 100f;
-            var px2 = new byte[N * N * 4];
+            var pixels = new byte[N * N * 4];
             for (int k = 0; k < N * N; k++)
             {
                 float fl = fill[k], ol = alpha[k];
@@ -171,17 +168,17 @@ namespace DeadCenter.Core
                 float r = (fc.R * fl + oc.R * ol * (1f - fl)) / a;
                 float g = (fc.G * fl + oc.G * ol * (1f - fl)) / a;
                 float b = (fc.B * fl + oc.B * ol * (1f - fl)) / a;
-                px2[k * 4 + 0] = (byte)Math.Round(b);   // B
-                px2[k * 4 + 1] = (byte)Math.Round(g);   // G
-                px2[k * 4 + 2] = (byte)Math.Round(r);   // R
+                pixels[k * 4 + 0] = (byte)Math.Round(b);   // B
+                pixels[k * 4 + 1] = (byte)Math.Round(g);   // G
+                pixels[k * 4 + 2] = (byte)Math.Round(r);   // R
                 // Opacity scales only the alpha. The colour stays unpremultiplied to match Bgra32.
-                px2[k * 4 + 3] = (byte)Math.Round(255f * a * op);
+                pixels[k * 4 + 3] = (byte)Math.Round(255f * a * op);
             }
-            var bmp = BitmapSource.Create(N, N, dpi, dpi, PixelFormats.Bgra32, null, px2, N * 4);
+            var bmp = BitmapSource.Create(N, N, dpi, dpi, PixelFormats.Bgra32, null, pixels, N * 4);
             // Freezing lets the bitmap be used from other threads and bound by WPF without
             // copying.
             bmp.Freeze();
-            return new Result { Image = bmp, Pixels = px2, Size = N, Center = pad, OnCorner = !odd };
+            return new Result { Image = bmp, Pixels = pixels, Size = N, Center = pad, OnCorner = !odd };
         }
 
         // -------------------------------------------------------------------
@@ -213,7 +210,7 @@ namespace DeadCenter.Core
 
         /// <summary>Rotated lines: 8x8 samples per pixel tested against the
         /// rotated arms within the given reach.</summary>
-        private static void GlyphLines(float[] fill, int N, Func<double, double, bool> inside,
+        private static void FillRotatedLines(float[] fill, int N, Func<double, double, bool> inside,
             double reach, double m)
         {
             // One extra pixel on the low side makes sure samples just inside the reach are still
@@ -231,7 +228,7 @@ namespace DeadCenter.Core
                         for (int sx = 0; sx < SS; sx++)
                             if (inside(px + (sx + 0.5) / SS - m, dy)) hits++;
                     }
-                    if (hits > 0) Raise(fill, N, py * N + px, hits / 64f);
+                    if (hits > 0) Raise(fill, N, py * N + px, hits / (float)(SS * SS));
                 }
             }
         }
